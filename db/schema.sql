@@ -1,0 +1,1 @@
+CREATE TABLE IF NOT EXISTS clinicalsystem (clinsysid integer PRIMARY KEY, clinsysname text);
