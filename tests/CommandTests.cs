@@ -97,6 +97,11 @@ namespace GarlaLix.Tests
                 File.WriteAllText(Path.Combine(host.Folder, "aws", "P1234", "Regulator.exe.config"), "regulator");
                 File.WriteAllText(Path.Combine(host.Folder, "aws", "P1234", "RegulatorLite.exe.config"), "lite");
                 File.Delete(Path.Combine(TestPlace.BaseDirectory, "Regulator", "Regulator.exe.config"));
+                File.Delete(Path.Combine(TestPlace.BaseDirectory, "RegulatorLite", "RegulatorLite.exe.config"));
+                if (Directory.Exists(Downloaded("")))
+                {
+                    Directory.Delete(Downloaded(""), true);
+                }
 
                 string log = TestPlace.RunCommands(Config(
                     $@"<downloads><download releasetype=""prod"" url=""{host.Url}/update.zip"" />
