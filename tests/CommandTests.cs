@@ -140,7 +140,7 @@ namespace GarlaLix.Tests
         [Fact]
         public void SqlCommandsChangeTheDatabase()
         {
-            TestPlace.Sql("INSERT INTO clinicalsystem VALUES (2, 'Clinic Two') ON CONFLICT (clinsysid) DO UPDATE SET clinsysname = 'Clinic Two'");
+            TestPlace.AddClinicTwo();
             SqlFiles("INSERT INTO steps VALUES ('zero')", "INSERT INTO steps VALUES ('qa')", "INSERT INTO steps VALUES ('other')", "INSERT INTO steps VALUES ('three')");
 
             string log = TestPlace.RunCommands(Config(Sql + "<pgsqlfiles>" + SqlFile(0) + SqlFile(1, @"qa=""true""") + SqlFile(2, @"clinsysid=""9""") +

@@ -53,6 +53,12 @@ namespace GarlaLix.Tests
             }
         }
 
+        //The clinical system that the tests' NatCode.txt names.
+        public static void AddClinicTwo()
+        {
+            Sql("INSERT INTO clinicalsystem VALUES (2, 'Clinic Two') ON CONFLICT (clinsysid) DO UPDATE SET clinsysname = 'Clinic Two'");
+        }
+
         public static object Sql(string sql)
         {
             using (var connection = new NpgsqlConnection(ConfigurationManager.ConnectionStrings["Apollo"].ConnectionString))

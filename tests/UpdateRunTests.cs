@@ -33,15 +33,10 @@ namespace GarlaLix.Tests
             return File.ReadAllText(Path.Combine(folder, "ApolloIMUpdate.log"));
         }
 
-        private static void AddClinicTwo()
-        {
-            TestPlace.Sql("INSERT INTO clinicalsystem VALUES (2, 'Clinic Two') ON CONFLICT (clinsysid) DO UPDATE SET clinsysname = 'Clinic Two'");
-        }
-
         [Fact]
         public void RunReportsTheDeliveryAndLogsSuccess()
         {
-            AddClinicTwo();
+            TestPlace.AddClinicTwo();
             using (var host = new Host())
             {
                 string log = RunGarlaLix(@"<config>
@@ -60,7 +55,7 @@ namespace GarlaLix.Tests
         [Fact]
         public void RunWithoutConfigFails()
         {
-            AddClinicTwo();
+            TestPlace.AddClinicTwo();
             using (var host = new Host())
             {
                 string log = RunGarlaLix(null, host);

@@ -205,14 +205,18 @@ namespace ApolloIMUpdate_Common
                 {
                     log.Fail("checkVersion", "Version " + productVersion + " has no release type in the config");
                 }
-                else if (!QA && ((string)version.Attribute("releasetype") == "dev" || (string)version.Attribute("releasetype") == "test"))
-                {
-                    log.Add("checkVersion", "Release type " + (string)version.Attribute("releasetype") + " runs for the QA team only: no commands run", true, true);
-                }
                 else
                 {
-                    releaseType = version.Attribute("releasetype").Value;
-                    log.Add("checkVersion", "Release type: " + releaseType, true, true);
+                    string versionType = version.Attribute("releasetype").Value;
+                    if (!QA && (versionType == "dev" || versionType == "test"))
+                    {
+                        log.Add("checkVersion", "Release type " + versionType + " runs for the QA team only: no commands run", true, true);
+                    }
+                    else
+                    {
+                        releaseType = versionType;
+                        log.Add("checkVersion", "Release type: " + releaseType, true, true);
+                    }
                 }
             }
             catch (Exception ex)
