@@ -18,7 +18,7 @@ namespace GarlaLix
         /// Required designer variable.
         /// </summary>
         private System.ComponentModel.IContainer components = null;
-        private string returnMessage;
+        private string returnMessage = "";
         private string errorMessages;
         private XDocument Config;
         private TextBox textBoxDetails;
@@ -216,8 +216,9 @@ namespace GarlaLix
 
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                this.Logging("WebServiceUpdate", ex.Message, false, false);
 
                 //We need to close the main form as we have finnished running our service update.
                 Application.Exit();
@@ -247,11 +248,9 @@ namespace GarlaLix
                     using (StreamWriter sw = File.CreateText(path))
                     {
                         sw.WriteLine(DateTime.Now + " - Log started");
-                        sw.WriteLine(DateTime.Now + " - " + eventStr + ": " + messageStr);
                     }
                 }
                 //Append to log
-                else
                 {
                     using (StreamWriter sw = File.AppendText(path))
                     {
