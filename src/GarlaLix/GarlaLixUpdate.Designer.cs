@@ -294,12 +294,7 @@ namespace GarlaLix
         {
             foreach (Common.LoggingObj loggingObj in loggingCol.ToList())
             {
-                string eventStr = loggingObj.EventStr;
-                string messageStr = loggingObj.MessageStr;
-                bool success = loggingObj.Success;
-                bool returnToDash = loggingObj.ReturnToDash;
-
-                Logging(eventStr, messageStr, success, returnToDash);
+                Logging(loggingObj.EventStr, loggingObj.MessageStr, loggingObj.Success, loggingObj.ReturnToDash);
                 //Refresh the screen
                 this.Refresh();
             }
