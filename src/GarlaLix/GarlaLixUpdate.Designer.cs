@@ -47,10 +47,8 @@ namespace GarlaLix
         private void GarlaLixUpdate_Load(object sender, EventArgs e)
         {
             //Check if "showui" argument passed, if so then show UI.
-            string ArgsStr = "";
             foreach (string arg in Environment.GetCommandLineArgs())
             {
-                ArgsStr = ArgsStr + arg;
                 if (arg.ToLower().Contains("showui"))
                 {
                     this.showUI = true;
