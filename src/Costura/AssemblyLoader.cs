@@ -54,10 +54,7 @@ namespace Costura
         [MethodImpl(MethodImplOptions.NoInlining)]
         static Assembly ReadExistingAssembly(AssemblyName name)
         {
-            var currentDomain = AppDomain.CurrentDomain;
-            var assemblies = currentDomain.GetAssemblies();
-
-            foreach (var assembly in assemblies)
+            foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
             {
                 var assemblyName = assembly.GetName();
 
